@@ -22,6 +22,8 @@ internal static class Backup
     private static extern IntPtr CreateFileW(string name, uint access, uint share, IntPtr security, uint mode, uint flags, IntPtr template);
     [DllImport("kernel32.dll", CharSet=CharSet.Unicode, SetLastError=true)]
     private static extern uint GetFinalPathNameByHandleW(IntPtr handle, StringBuilder buffer, uint length, uint flags);
+    [DllImport("kernel32.dll", CharSet=CharSet.Unicode, SetLastError=true)]
+    private static extern bool GetDiskFreeSpaceExW(string directory, out ulong available, out ulong total, out ulong free);
     [DllImport("kernel32.dll")]
     private static extern bool CloseHandle(IntPtr handle);
 
@@ -132,7 +134,8 @@ internal static class Backup
             Log("Inventory and SHA-256 verification started with 1 MiB hash blocks.");
             Inventory(source, "", 0);
             long bytes = Files.Sum(item => (long)item["Size"]);
-            if (new DriveInfo(Path.GetPathRoot(destination)).AvailableFreeSpace < bytes + 1024L * 1024 * 1024) throw new IOException("Not enough free backup space.");
+            if (!GetDiskFreeSpaceExW(Path.GetPathRoot(destination).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, out ulong available, out ulong total, out ulong free)) throw new Win32Exception();
+            if (available < (ulong)bytes + 1024UL * 1024 * 1024) throw new IOException("Not enough free backup space.");
             Log("Copying " + Files.Count + " files; " + bytes + " bytes.");
             Copy(source, destination);
             int verified = 0;
