@@ -1,4 +1,4 @@
-/* Stand-in for the four kernel32.dll functions that the backup program calls, over Linux file descriptors.
+/* Stand-in for the four kernel32.dll functions that the backup program calls, over Linux file descriptors and statvfs.
    Built with gcc -shared -fPIC into libkernel32.so and loaded by stubs/run with LD_PRELOAD. */
 #include <fcntl.h>
 #include <iconv.h>
