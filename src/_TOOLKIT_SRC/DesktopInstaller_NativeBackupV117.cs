@@ -134,7 +134,7 @@ internal static class Backup
             Log("Inventory and SHA-256 verification started with 1 MiB hash blocks.");
             Inventory(source, "", 0);
             long bytes = Files.Sum(item => (long)item["Size"]);
-            if (!GetDiskFreeSpaceExW(Path.GetPathRoot(destination).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, out ulong available, out ulong total, out ulong free)) throw new Win32Exception();
+            if (!GetDiskFreeSpaceExW(Path.GetPathRoot(destination).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, out ulong available, out _, out _)) throw new Win32Exception();
             if (available < (ulong)bytes + 1024UL * 1024 * 1024) throw new IOException("Not enough free backup space.");
             Log("Copying " + Files.Count + " files; " + bytes + " bytes.");
             Copy(source, destination);
